@@ -4,6 +4,8 @@ using MelonLoader;
 using UnityEngine;
 using MelonLoader.Utils;
 
+[assembly: MelonInfo(typeof(ImmersiveTaxiMap.ImmersiveTaxiMapMod), "ImmersiveTaxiMap", "1.1.0", "zalbenia")]
+
 namespace ImmersiveTaxiMap
 {
     public class ImmersiveTaxiMapMod : MelonMod
