@@ -123,7 +123,7 @@ namespace UnityEngine
         public Transform parent { get; private set; }
         public Vector3 localPosition { get; set; }
         public Vector3 localEulerAngles { get; set; }
-        public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
+        public Vector3 localScale { get; set; }
         public Vector3 position => parent == null ? localPosition : parent.position + localPosition;
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -224,14 +224,13 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
+        public float r, g, b;
 
         public Color(float r, float g, float b)
         {
             this.r = r;
             this.g = g;
             this.b = b;
-            a = 1f;
         }
     }
 
