@@ -131,6 +131,16 @@ public class JobTests
         PlayerNearVisor(host, 3f, 0f);
         host.Run("wait 0.1");
         Assert.Null(host.Pin("playermappin"));
+
+        // A visor that is inactive when the taxi job is found is looked up again once it is active.
+        host = StartInTaxiScene(loader, true);
+        host.Visor.SetActive(false);
+        PlayerNearVisor(host, 1f, 1f);
+        host.Run("wait 0.1");
+        host.Visor.SetActive(true);
+        host.Run("wait 0.1");
+        Assert.NotNull(host.Pin("playermappin"));
+        Assert.NotEqual("taxi_map", VisorTexture(host, 1).name);
     }
 
     [Theory, InlineData("melon"), InlineData("bepinex")]

@@ -63,7 +63,7 @@ namespace ImmersiveTaxiMap
                 ResetModState();
             }
 
-            if (_jobParent == null)
+            if (_jobParent == null || _visor == null)
             {
                 _jobParent = GameObject.Find("JOBS/TAXIJOB");
                 if (_jobParent == null) return;
@@ -87,7 +87,7 @@ namespace ImmersiveTaxiMap
             if (_cfgShowPlayerMarker.Value)
             {
                 GameObject playerObj = GameObject.Find("PLAYER");
-                if (playerObj != null)
+                if (playerObj != null && _visor != null)
                 {
                     // Получаем вектор направления от пежо к игроку.
                     // Затем с помощью специальной функции .sqrMagnitude (квадрат дистанции) получаем число дистанции до игрока.

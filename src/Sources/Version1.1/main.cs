@@ -64,7 +64,7 @@ namespace ImmersiveTaxiMap
 
         private void Update()
         {
-            if (_jobParent == null)
+            if (_jobParent == null || _visor == null)
             {
                 _jobParent = GameObject.Find("JOBS/TAXIJOB");
                 if (_jobParent == null)
@@ -92,7 +92,7 @@ namespace ImmersiveTaxiMap
             if (_cfgShowPlayerMarker.Value)
             {
                 GameObject play = GameObject.Find("PLAYER");
-                if (play != null)
+                if (play != null && _visor != null)
                 {
                     float div = (play.transform.position - _visor.transform.position).sqrMagnitude;
                     if (div < 9.0)
