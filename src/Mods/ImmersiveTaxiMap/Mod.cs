@@ -91,8 +91,8 @@ namespace ImmersiveTaxiMap
                 {
                     // Получаем вектор направления от пежо к игроку.
                     // Затем с помощью специальной функции .sqrMagnitude (квадрат дистанции) получаем число дистанции до игрока.
-                    float distToTaxi = (playerObj.transform.position - _visor.transform.position).sqrMagnitude;
-                    if (distToTaxi < 9f) 
+                    float sqrDistToVisor = (playerObj.transform.position - _visor.transform.position).sqrMagnitude;
+                    if (sqrDistToVisor < 9f) 
                     {
                         UpdatePlayerMarkerPosition(playerObj.transform.position);
                     }
@@ -142,11 +142,11 @@ namespace ImmersiveTaxiMap
         {
             try
             {
-                string modDir = Path.Combine(Path.Combine(Path.Combine(MelonEnvironment.GameRootDirectory, "Mods"), "immersivetaximap"), "map.png");
+                string mapPath = Path.Combine(Path.Combine(Path.Combine(MelonEnvironment.GameRootDirectory, "Mods"), "immersivetaximap"), "map.png");
 
-                if (File.Exists((modDir)))
+                if (File.Exists((mapPath)))
                 {
-                    byte[] fileData = File.ReadAllBytes(modDir);
+                    byte[] fileData = File.ReadAllBytes(mapPath);
                     _customMapTexture = new Texture2D(2, 2);
                     _customMapTexture.LoadImage(fileData);
                     
@@ -156,7 +156,7 @@ namespace ImmersiveTaxiMap
                 }
                 else
                 {
-                    LoggerInstance.Warning($"file map not found: {modDir}");
+                    LoggerInstance.Warning($"file map not found: {mapPath}");
                 }
             }
             catch (System.Exception e)
@@ -217,13 +217,13 @@ namespace ImmersiveTaxiMap
             pin.transform.localEulerAngles = new Vector3(90f, 0f, 0f);
             pin.transform.localScale = new Vector3(MarkerScale, MarkerScale, MarkerScale);
 
-            Material groundMat = new Material(Shader.Find("Legacy Shaders/Diffuse")) { color = mainColor };
-            Material legacyMat = new Material(Shader.Find("Legacy Shaders/Specular")) { color = new Color(0.8f, 0.8f, 0.8f) };
+            Material colorMat = new Material(Shader.Find("Legacy Shaders/Diffuse")) { color = mainColor };
+            Material chromeMat = new Material(Shader.Find("Legacy Shaders/Specular")) { color = new Color(0.8f, 0.8f, 0.8f) };
 
-            CreatePinPart(pin, legacyMat, new Vector3(0f, 0f, 0.3f), new Vector3(0.1f, 0.3f, 0.1f));
-            CreatePinPart(pin, groundMat, new Vector3(0f, 0f, 0.6f), new Vector3(0.6f, 0.05f, 0.6f));
-            CreatePinPart(pin, groundMat, new Vector3(0f, 0f, 0.9f), new Vector3(0.4f, 0.3f, 0.4f));
-            CreatePinPart(pin, groundMat, new Vector3(0f, 0f, 1.2f), new Vector3(0.6f, 0.05f, 0.6f));
+            CreatePinPart(pin, chromeMat, new Vector3(0f, 0f, 0.3f), new Vector3(0.1f, 0.3f, 0.1f));
+            CreatePinPart(pin, colorMat, new Vector3(0f, 0f, 0.6f), new Vector3(0.6f, 0.05f, 0.6f));
+            CreatePinPart(pin, colorMat, new Vector3(0f, 0f, 0.9f), new Vector3(0.4f, 0.3f, 0.4f));
+            CreatePinPart(pin, colorMat, new Vector3(0f, 0f, 1.2f), new Vector3(0.6f, 0.05f, 0.6f));
 
             LoggerInstance.Msg($"3d pin '{name}' created");
             return pin;
@@ -276,7 +276,7 @@ namespace ImmersiveTaxiMap
             }
 
             string activeState = _taxiWalkerFSM.ActiveStateName; // свойство у скрипта TaxiWalker, в котором хранится имя текущего работающего Стейта Плеймейкера.
-            string logicType = "";
+            string targetVariableName = "";
 
             // если название стейта совпадает с одним из нужных строк под условием, то... 
             bool isPickupStage = activeState.Contains("Distance") || activeState.Contains("Towards") || activeState.Contains("door") || activeState == "State 2";
@@ -284,11 +284,11 @@ namespace ImmersiveTaxiMap
 
             if (isPickupStage)
             {
-                logicType = "PickupPoint";
+                targetVariableName = "PickupPoint";
             }
             else if (isDropoffStage)
             {
-                logicType = "DropOffPoint";
+                targetVariableName = "DropOffPoint";
             }
             else
             {
@@ -297,13 +297,13 @@ namespace ImmersiveTaxiMap
             }
 
             // Извлекаем и читаем данные по переменным из Плеймейкера - объект, куда таксист должен подъехать, или получить награду
-            FsmGameObject fsmVar = _taxiWalkerFSM.FsmVariables.GetFsmGameObject(logicType);
+            FsmGameObject fsmVar = _taxiWalkerFSM.FsmVariables.GetFsmGameObject(targetVariableName);
             
             // если объект в данном стейте найден, то...
             if (fsmVar != null && fsmVar.Value != null)
             {
                 // если текущий объект в скрипте XXXPoint не равен цели, то логируем новую цель
-                if (_targetTransform != fsmVar.Value.transform) LoggerInstance.Msg($"new target [{logicType}]: {fsmVar.Value.name}");
+                if (_targetTransform != fsmVar.Value.transform) LoggerInstance.Msg($"new target [{targetVariableName}]: {fsmVar.Value.name}");
 
                 _targetTransform = fsmVar.Value.transform;
             }

@@ -91,12 +91,12 @@ namespace ImmersiveTaxiMap
             // ukrywaj marker jak odlegosc od visora jest za wieksza niz 3 metry
             if (_cfgShowPlayerMarker.Value)
             {
-                GameObject play = GameObject.Find("PLAYER");
-                if (play != null && _visor != null)
+                GameObject playerObj = GameObject.Find("PLAYER");
+                if (playerObj != null && _visor != null)
                 {
-                    float div = (play.transform.position - _visor.transform.position).sqrMagnitude;
-                    if (div < 9.0)
-                        UpdatePlayerMarkerPosition(play.transform.position);
+                    float sqrDistToVisor = (playerObj.transform.position - _visor.transform.position).sqrMagnitude;
+                    if (sqrDistToVisor < 9.0)
+                        UpdatePlayerMarkerPosition(playerObj.transform.position);
                     else if (_playerBlueMarker != null && _playerBlueMarker.activeSelf)
                         _playerBlueMarker.SetActive(false);
 
