@@ -144,7 +144,7 @@ namespace ImmersiveTaxiMap
             {
                 string mapPath = Path.Combine(Path.Combine(Path.Combine(MelonEnvironment.GameRootDirectory, "Mods"), "immersivetaximap"), "map.png");
 
-                if (File.Exists((mapPath)))
+                if (File.Exists(mapPath))
                 {
                     byte[] fileData = File.ReadAllBytes(mapPath);
                     _customMapTexture = new Texture2D(2, 2);
@@ -245,7 +245,7 @@ namespace ImmersiveTaxiMap
             // если скрипт TaxiWalker уже найден, выходим
             if (_taxiWalkerFSM != null) return; 
 
-            // массив со всеми скриптами в папке rootJob
+            // массив со всеми скриптами в папке _jobParent
             PlayMakerFSM[] fsms = _jobParent.GetComponentsInChildren<PlayMakerFSM>(true);
             // здесь мы начинаем перебирать массив, чтобы найти объект
             foreach (PlayMakerFSM fsm in fsms)
@@ -257,7 +257,6 @@ namespace ImmersiveTaxiMap
                     break;
                 }
             }
-            return;
         }
 
         // ПОИСК ТЕКУЩЕЙ ЦЕЛИ
